@@ -1,0 +1,11 @@
+namespace ProfileGenerator
+{
+    public enum ResultCode
+    {
+        GENERAL_ERROR,
+        NetDataException,
+        PFiltersException,
+        OtherException,
+        FileParsingError
+    }
+}
