@@ -47,7 +47,7 @@ namespace ProfileGenerator
             var cryptoStream = new CryptoStream(memoryStream, symmetricKey.CreateDecryptor(keyBytes,Encoding.ASCII.GetBytes(VIKey)), CryptoStreamMode.Read);
             byte[] plainTextBytes = new byte[cipherTextBytes.Length];
 
-             int decryptedByteCount = cryptoStream.Read(plainTextBytes, 0, plainTextBytes.Length);
+             int decryptedByteCount = cryptoStream.ReadAtLeast(plainTextBytes, plainTextBytes.Length, false);
             memoryStream.Close();
             cryptoStream.Close();
             return Encoding.UTF8.GetString(plainTextBytes, 0, decryptedByteCount).TrimEnd("\0".ToCharArray());
