@@ -12,8 +12,13 @@ namespace ProfileGenerator
 				string sn = null;
 				if (args.Length == 3)
 					sn = args [2];
-				ProfileCreator.CreateProfile (sn, path, server);
-				System.Console.WriteLine ("Done!");
+				int result = ProfileCreator.CreateProfile (sn, path, server);
+				if (result == (int)ResultCode.GENERAL_ERROR)
+					System.Console.WriteLine ("Done!");
+				else {
+					System.Console.WriteLine ("Failed: " + (ResultCode)result);
+					System.Environment.ExitCode = result;
+				}
 			}
 		}
 	}

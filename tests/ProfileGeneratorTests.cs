@@ -80,22 +80,28 @@ namespace ProfileGenerator.Tests
             return JObject.Parse(Encryptor.Decrypt(File.ReadAllText(Path.Combine(dir, "profile"))))["results"];
         }
 
-        [Fact]
-        public void MainWithOneArgumentPrintsUsage()
+        static string RunMain(params string[] args)
         {
             var output = new StringWriter();
             var stdout = Console.Out;
             Console.SetOut(output);
             try
             {
-                MainClass.Main(new[] { "localhost" });
+                MainClass.Main(args);
             }
             finally
             {
                 Console.SetOut(stdout);
             }
-            Assert.Contains("Usage: <server> <write path> <sn(optional)>", output.ToString());
-            Assert.DoesNotContain("Done!", output.ToString());
+            return output.ToString();
+        }
+
+        [Fact]
+        public void MainWithOneArgumentPrintsUsage()
+        {
+            string output = RunMain("localhost");
+            Assert.Contains("Usage: <server> <write path> <sn(optional)>", output);
+            Assert.DoesNotContain("Done!", output);
         }
 
         [Fact]
@@ -116,10 +122,18 @@ namespace ProfileGenerator.Tests
         }
 
         [Fact]
-        public void UnknownSerialGivesPFiltersException()
+        public void MainWithUnknownSerialReportsPFiltersException()
         {
             string dir = NewDir();
-            Assert.Equal((int)ResultCode.PFiltersException, ProfileCreator.CreateProfile("SN0000", dir, "localhost:" + server.HttpsPort));
+            try
+            {
+                Assert.DoesNotContain("Done!", RunMain("localhost:" + server.HttpsPort, dir, "SN0000"));
+                Assert.Equal((int)ResultCode.PFiltersException, Environment.ExitCode);
+            }
+            finally
+            {
+                Environment.ExitCode = 0;
+            }
             Assert.False(File.Exists(Path.Combine(dir, "profile")));
         }
 
