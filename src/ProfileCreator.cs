@@ -58,7 +58,7 @@ namespace ProfileGenerator
                     }
                     wr.Timeout = REQUEST_TIMEOUT;
 
-                    HttpWebResponse wrp = (HttpWebResponse)wr.GetResponse();
+                    using HttpWebResponse wrp = (HttpWebResponse)wr.GetResponse();
                     if (wrp.StatusCode == HttpStatusCode.OK)
                     {
                         Stream stream = wrp.GetResponseStream();
