@@ -29,10 +29,10 @@ namespace ProfileGenerator
 
 
             int iRetval = (int)ResultCode.GENERAL_ERROR;
-            bool goodMule = false;
+            bool succeeded = false;
             string strResult = string.Empty;
 
-            for (int i = 0; i < protos.Length && !goodMule; i++)
+            for (int i = 0; i < protos.Length && !succeeded; i++)
             {
                 string uriString = protos[i] + "://" + sServer;
                 var baseUri = new Uri(uriString);
